@@ -1,8 +1,9 @@
 // Stand-in for the real ic-auto-tool.js automation script, which this project does not hold.
 // It cannot reach the real trading site: it does no login and publishes nothing. It does the work
 // its caller (MainForm) implies from its input: it asks the controlled browser's debugging port,
-// reads accounts.local.json, walks the accounts pass by pass, honours the .ic-loop-stop marker,
-// waits for a multi-at time, and writes every line to ic-auto-tool.log as well as to its output.
+// reads accounts.local.json, logs the stock-time update it would make for the first account, runs
+// rounds over all accounts until the .ic-loop-stop marker appears, waits for a multi-at time, and
+// writes every line to ic-auto-tool.log as well as to its output.
 'use strict';
 const fs = require('fs');
 const http = require('http');
@@ -68,20 +69,46 @@ async function status() {
   log(`受控浏览器已连接：${v.Browser || '未知浏览器'}`);
 }
 
-async function runPass(accounts) {
+async function connectBrowser() {
   const v = await browserVersion();
   if (!v) fail('受控浏览器未连接（127.0.0.1:9222 无响应）');
   log(`受控浏览器：${v.Browser || '未知浏览器'}；本替身不访问真实网站`);
+}
+
+// Returns false when the stop marker ended the pass between two accounts.
+async function runPass(accounts) {
+  await connectBrowser();
   for (let i = 0; i < accounts.length; i++) {
     if (stopRequested()) {
       log('检测到停止信号，已在账号之间停止。');
-      return;
+      return false;
     }
     log(`(${i + 1}/${accounts.length}) 账号 ${accounts[i].user}：开始本轮`);
     await sleep(2000);
     log(`(${i + 1}/${accounts.length}) 账号 ${accounts[i].user}：本轮结束（未连接真实网站，未发布任何内容）`);
   }
   log(`全部 ${accounts.length} 个账号本轮完成。`);
+  return true;
+}
+
+// Rounds over all accounts, with a pause of a few seconds between them, until the stop marker.
+async function runRounds(accounts) {
+  for (let round = 1; ; round++) {
+    log(`第 ${round} 轮开始`);
+    if (!(await runPass(accounts))) return;
+    for (let s = 0; s < 5; s++) {
+      if (stopRequested()) {
+        log(`检测到停止信号，第 ${round} 轮结束后已停止。`);
+        return;
+      }
+      await sleep(1000);
+    }
+  }
+}
+
+async function updateStockTime(account) {
+  await connectBrowser();
+  log(`账号 ${account.user}：库存时间将更新为 ${stamp()}（未连接真实网站，未做任何修改）`);
 }
 
 async function waitUntil(text) {
@@ -108,15 +135,13 @@ async function main() {
     return log(`共 ${accounts.length} 个账号。`);
   }
   if (mode === 'once') return runPass(readAccounts().slice(0, 1));
-  if (mode === 'multi') return runPass(readAccounts());
+  if (mode === 'multi') return runRounds(readAccounts());
   if (mode === 'multi-at') {
     const accounts = readAccounts();
-    if (await waitUntil(arg)) await runPass(accounts);
+    if (await waitUntil(arg)) await runRounds(accounts);
     return;
   }
-  if (mode === 'update') {
-    return log('更新：本替身没有可下载的新版本，当前脚本即为最新。');
-  }
+  if (mode === 'update') return updateStockTime(readAccounts()[0]);
   fail('未知模式：' + (mode || '（空）'));
 }
 
