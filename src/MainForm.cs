@@ -630,7 +630,14 @@ namespace ICNetHotTool
             }
             if (logBox.InvokeRequired)
             {
-                logBox.BeginInvoke(new Action<string>(AppendLog), new object[] { text });
+                // A line that arrives after the window is closed has nowhere to go and is dropped.
+                try
+                {
+                    logBox.BeginInvoke(new Action<string>(AppendLog), new object[] { text });
+                }
+                catch (InvalidOperationException)
+                {
+                }
                 return;
             }
             // This bounds memory use: once the text passes 500,000 characters, only the last
@@ -1103,21 +1110,29 @@ namespace ICNetHotTool
                 process.EnableRaisingEvents = true;
                 process.Exited += delegate(object s, EventArgs e)
                 {
-                    // Exited arrives on another thread, so the cleanup is posted to the UI thread.
+                    // Exited arrives on another thread, so the cleanup is posted to the UI thread;
+                    // after the window is closed there is nothing to post to, and it is skipped.
                     // If reading ExitCode fails, a plain "task ended" line is logged instead.
-                    BeginInvoke(new Action(() =>
+                    try
                     {
-                        try
+                        BeginInvoke(new Action(() =>
                         {
-                            AppendLog("任务结束，退出码：" + process.ExitCode);
-                        }
-                        catch
-                        {
-                            AppendLog("任务结束。");
-                        }
-                        currentProcess = null;
-                        SetBusy(false);
-                    }));
+                            try
+                            {
+                                AppendLog("任务结束，退出码：" + process.ExitCode);
+                            }
+                            catch
+                            {
+                                AppendLog("任务结束。");
+                            }
+                            currentProcess = null;
+                            process.Dispose();
+                            SetBusy(false);
+                        }));
+                    }
+                    catch (InvalidOperationException)
+                    {
+                    }
                 };
                 // Assigned before Start, so StopTask and closing can see the process as soon as it
                 // runs.

@@ -1,11 +1,13 @@
 /*
- * The two dialogs, driven through their own controls without a modal loop: they need a display
- * (Xvfb here).
+ * The two dialogs and the main window's task process, driven through their own controls without a
+ * modal loop: they need a display (Xvfb here). The task test needs what tests/run puts beside the
+ * tests: the stand-in script and runtime/node.exe.
  */
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using System.Text;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
@@ -84,6 +86,27 @@ namespace ICNetHotTool.Tests
                 Assert.Empty(Find<ListBox>(form, "accountList").Items);
                 Assert.Contains("格式不正确", Find<Label>(form, "messageLabel").Text);
             }
+        }
+
+        [Fact]
+        public void ATaskEndingAfterTheWindowIsClosedIsHarmless()
+        {
+            const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
+            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            File.WriteAllText(Path.Combine(dir, "accounts.local.json"), "{\"accounts\":[{\"user\":\"alice\",\"pass\":\"a1\"}]}");
+            var form = new MainForm();
+            form.Show();
+            typeof(MainForm).GetMethod("StartNode", Private).Invoke(form, new object[] { "multi-at", DateTime.Now.AddHours(1).ToString("yyyy-MM-dd HH:mm:ss") });
+            var process = (Process)typeof(MainForm).GetField("currentProcess", Private).GetValue(form);
+            var log = (TextBox)typeof(MainForm).GetField("logBox", Private).GetValue(form);
+            var watch = Stopwatch.StartNew();
+            while (!log.Text.Contains("等待到") && watch.ElapsedMilliseconds < 10000) Application.DoEvents();
+            Assert.Contains("等待到", log.Text);
+            form.Close();
+            process.Kill();
+            process.WaitForExit();
+            // Exited fires now on a pool thread, with the window gone; it must not throw there.
+            System.Threading.Thread.Sleep(1000);
         }
     }
 }
