@@ -1126,7 +1126,6 @@ namespace ICNetHotTool
                                 AppendLog("任务结束。");
                             }
                             currentProcess = null;
-                            process.Dispose();
                             SetBusy(false);
                         }));
                     }
