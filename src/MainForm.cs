@@ -1051,12 +1051,11 @@ namespace ICNetHotTool
                 bool ok = EnsureBrowser();
                 if (!ok)
                 {
-                    Action onFail = new Action(() =>
+                    BeginInvoke(new Action(() =>
                     {
                         AppendLog("任务未启动：受控浏览器不可用。");
                         SetBusy(false);
-                    });
-                    BeginInvoke((Delegate)onFail);
+                    }));
                     return;
                 }
                 // StartNode runs on the UI thread, so currentProcess and busy are only touched
