@@ -542,7 +542,7 @@ namespace ICNetHotTool
                 // a path containing "chrome" in any case means Chrome. For example,
                 // C:\Tools\Chromium\chrome.exe with no preference gives "Chrome", while any other
                 // path gives "Edge".
-                string name = prefer == "chrome" ? "Chrome" : (prefer == "edge" ? "Edge" : ((exeOverride.ToLowerInvariant().Contains("chrome")) ? "Chrome" : "Edge"));
+                string name = prefer == "chrome" ? "Chrome" : (prefer == "edge" ? "Edge" : (exeOverride.ToLowerInvariant().Contains("chrome") ? "Chrome" : "Edge"));
                 return MakeBrowser(name, exeOverride);
             }
 
