@@ -612,7 +612,7 @@ namespace ICNetHotTool
             {
                 // BeginInvoke does not wait, so worker threads calling this are not blocked on the
                 // UI.
-                BeginInvoke(new Action<string>(SetStatusText), new object[] { text });
+                BeginInvoke(new Action<string>(SetStatusText), text);
                 return;
             }
             statusLabel.Text = text;
@@ -633,7 +633,7 @@ namespace ICNetHotTool
                 // A line that arrives after the window is closed has nowhere to go and is dropped.
                 try
                 {
-                    logBox.BeginInvoke(new Action<string>(AppendLog), new object[] { text });
+                    logBox.BeginInvoke(new Action<string>(AppendLog), text);
                 }
                 catch (InvalidOperationException)
                 {
