@@ -7,6 +7,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Web.Script.Serialization;
@@ -50,7 +51,7 @@ namespace ICNetHotTool.Tests
             {
                 form.Show();
                 ListBox list = Find<ListBox>(form, "accountList");
-                Assert.Equal(new object[] { "alice", "bob" }, new List<object>(System.Linq.Enumerable.Cast<object>(list.Items)).ToArray());
+                Assert.Equal(new object[] { "alice", "bob" }, list.Items.Cast<object>().ToArray());
 
                 Find<TextBox>(form, "userBox").Text = "carol";
                 Find<TextBox>(form, "passBox").Text = "";
